@@ -28,11 +28,7 @@ static class Launcher
             {
                 var startup = Stopwatch.StartNew();
                 DalberiaTrust.Verify(root);
-                string dataRoot = Environment.GetEnvironmentVariable("DALBERIA_DATA_ROOT");
-                if (string.IsNullOrWhiteSpace(dataRoot))
-                    dataRoot = root.IndexOf(Path.DirectorySeparatorChar + "WindowsApps" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0
-                        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalberia", "Data")
-                        : Path.Combine(root, "app");
+                string dataRoot = DataRoot(root);
                 DalberiaStartupDiagnostics.Write(dataRoot, "Integridad completa verificada", startup.ElapsedMilliseconds);
             }
             catch (Exception ex)
@@ -74,14 +70,25 @@ static class Launcher
         }
     }
 
-    static void StopLocalServices(string root)
+    internal static void StopLocalServices(string root)
+    {
+        RunLocalServicesScript(root, "Stop-DalberiaServices.ps1");
+    }
+
+    internal static string DataRoot(string root)
     {
         string dataRoot = Environment.GetEnvironmentVariable("DALBERIA_DATA_ROOT");
         if (string.IsNullOrWhiteSpace(dataRoot))
             dataRoot = root.IndexOf(Path.DirectorySeparatorChar + "WindowsApps" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalberia", "Data")
                 : Path.Combine(root, "app");
-        string script = Path.Combine(root, "Stop-DalberiaServices.ps1");
+        return dataRoot;
+    }
+
+    internal static void RunLocalServicesScript(string root, string scriptName)
+    {
+        string dataRoot = DataRoot(root);
+        string script = Path.Combine(root, scriptName);
         if (!File.Exists(script)) return;
         var process = Process.Start(new ProcessStartInfo
         {

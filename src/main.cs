@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
@@ -82,7 +84,7 @@ internal static class DalberiaTrust
             SodiumSha256);
     }
 
-    private static string JsonValue(string json, string name)
+    internal static string JsonValue(string json, string name)
     {
         MatchCollection matches = Regex.Matches(json, "\"" + Regex.Escape(name) + "\"\\s*:\\s*\"([^\"]+)\"");
         if (matches.Count != 1 || string.IsNullOrWhiteSpace(matches[0].Groups[1].Value))
@@ -93,6 +95,11 @@ internal static class DalberiaTrust
     }
 
     private static string SignedManifestValue(string envelope, string name)
+    {
+        return JsonValue(Encoding.UTF8.GetString(SignedManifestPayload(envelope)), name);
+    }
+
+    internal static byte[] SignedManifestPayload(string envelope)
     {
         string payload = JsonValue(envelope, "payload").Replace('-', '+').Replace('_', '/');
         if (payload.Length == 0 || payload.Length > 67108864)
@@ -112,7 +119,7 @@ internal static class DalberiaTrust
         }
         try
         {
-            return JsonValue(Encoding.UTF8.GetString(Convert.FromBase64String(payload)), name);
+            return Convert.FromBase64String(payload);
         }
         catch (FormatException)
         {
@@ -130,7 +137,7 @@ internal static class DalberiaTrust
         return value;
     }
 
-    private static bool TryEnvironmentValue(string environment, string name, out string value)
+    internal static bool TryEnvironmentValue(string environment, string name, out string value)
     {
         MatchCollection matches = Regex.Matches(
             environment,
@@ -325,6 +332,150 @@ internal static class DalberiaStartupDiagnostics
         }
         catch
         {
+        }
+    }
+}
+
+internal static class DalberiaIntegrityVerifier
+{
+    [DllImport("libsodium", CallingConvention = CallingConvention.Cdecl)]
+    private static extern int sodium_init();
+
+    [DllImport("libsodium", CallingConvention = CallingConvention.Cdecl)]
+    private static extern int crypto_sign_verify_detached(byte[] signature, byte[] message, ulong messageLength, byte[] publicKey);
+
+    internal static void Verify(
+        string root,
+        string expectedVersion,
+        string distributionVersion,
+        string distributionPlatformVersion,
+        string expectedUpdatesPublicKey,
+        string sodiumSha256)
+    {
+        string sodiumPath = Path.Combine(root, "libsodium.dll");
+        if (!File.Exists(sodiumPath) || !string.Equals(FileSha256(sodiumPath), sodiumSha256, StringComparison.Ordinal))
+        {
+            throw new InvalidOperationException("La biblioteca criptografica de Seltelio fue sustituida. Reinstala Seltelio.");
+        }
+        if (sodium_init() < 0)
+        {
+            throw new InvalidOperationException("La biblioteca criptografica de Seltelio no pudo iniciarse.");
+        }
+
+        string envelope = File.ReadAllText(Path.Combine(root, "app", "dalberia-integrity.json"));
+        byte[] payload = DalberiaTrust.SignedManifestPayload(envelope);
+        byte[] signature;
+        byte[] publicKey;
+        try
+        {
+            signature = Convert.FromBase64String(DalberiaTrust.JsonValue(envelope, "signature"));
+            publicKey = Convert.FromBase64String(expectedUpdatesPublicKey);
+        }
+        catch (FormatException)
+        {
+            signature = publicKey = null;
+        }
+        if (signature == null || signature.Length != 64 || publicKey.Length != 32 ||
+            crypto_sign_verify_detached(signature, payload, (ulong)payload.Length, publicKey) != 0)
+        {
+            throw new InvalidOperationException("La firma del manifiesto de Seltelio no es valida. Reinstala Seltelio.");
+        }
+
+        var manifest = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }
+            .DeserializeObject(Encoding.UTF8.GetString(payload)) as Dictionary<string, object>;
+        if (manifest == null)
+        {
+            throw new InvalidOperationException("El manifiesto firmado de Seltelio no es valido.");
+        }
+        object release, platformVersion, files;
+        manifest.TryGetValue("release", out release);
+        manifest.TryGetValue("platform_version", out platformVersion);
+        manifest.TryGetValue("files", out files);
+        if (!Equals(release, expectedVersion) || !Equals(release, distributionVersion))
+        {
+            throw new InvalidOperationException("La version del manifiesto firmado no corresponde con la instalacion de Seltelio.");
+        }
+        if (!Equals(platformVersion, distributionPlatformVersion))
+        {
+            throw new InvalidOperationException("La version de plataforma del manifiesto firmado no corresponde con la instalacion de Seltelio.");
+        }
+        var fileHashes = files as Dictionary<string, object>;
+        if (fileHashes == null)
+        {
+            throw new InvalidOperationException("El manifiesto firmado de Seltelio no es valido.");
+        }
+        foreach (KeyValuePair<string, object> file in fileHashes)
+        {
+            string path = Path.Combine(root, file.Key.Replace('/', Path.DirectorySeparatorChar));
+            if (!File.Exists(path))
+            {
+                throw new InvalidOperationException("Falta un archivo de la instalacion de Seltelio: " + file.Key + ". Reinstala Seltelio.");
+            }
+            if (!Equals(file.Value, FileSha256(path)))
+            {
+                throw new InvalidOperationException("Un archivo de la instalacion de Seltelio fue modificado: " + file.Key + ". Reinstala Seltelio.");
+            }
+        }
+    }
+
+    private static string FileSha256(string path)
+    {
+        using (var sha = System.Security.Cryptography.SHA256.Create())
+        using (FileStream stream = File.OpenRead(path))
+        {
+            return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+        }
+    }
+}
+
+internal sealed class DalberiaWindow : Form
+{
+    private readonly string root;
+    private readonly WebView2 webView = new WebView2();
+
+    internal DalberiaWindow(string root)
+    {
+        this.root = root;
+        Text = "Seltelio";
+        webView.Dock = DockStyle.Fill;
+        webView.WebMessageReceived += OnWebMessageReceived;
+        Controls.Add(webView);
+    }
+
+    internal bool RestartRequested { get; private set; }
+
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        string environmentPath = Path.Combine(root, "app", ".env");
+        string appUrl;
+        if (!File.Exists(environmentPath) ||
+            !DalberiaTrust.TryEnvironmentValue(File.ReadAllText(environmentPath), "APP_URL", out appUrl))
+        {
+            MessageBox.Show(
+                "La configuracion de Seltelio no indica la direccion de la aplicacion (APP_URL). Reinstala Seltelio.",
+                "Seltelio",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Error);
+            Close();
+            return;
+        }
+        Launcher.RunLocalServicesScript(root, "Start-DalberiaServices.ps1");
+        webView.CreationProperties = new CoreWebView2CreationProperties
+        {
+            UserDataFolder = Path.Combine(Launcher.DataRoot(root), "WebView2")
+        };
+        webView.Source = new Uri(appUrl);
+    }
+
+    private void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        var message = new JavaScriptSerializer().DeserializeObject(e.WebMessageAsJson) as Dictionary<string, object>;
+        object action;
+        if (message != null && message.TryGetValue("action", out action) && Equals(action, "restart"))
+        {
+            RestartRequested = true;
+            Close();
         }
     }
 }
