@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -93,7 +94,7 @@ static class Launcher
         var process = Process.Start(new ProcessStartInfo
         {
             FileName = "powershell.exe",
-            Arguments = "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\" -InstallRoot \"" + root + "\" -DataRoot \"" + dataRoot + "\"",
+            Arguments = "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File " + QuotedArgument(script) + " -InstallRoot " + QuotedArgument(root) + " -DataRoot " + QuotedArgument(dataRoot),
             WorkingDirectory = root,
             UseShellExecute = false,
             CreateNoWindow = true,
@@ -101,5 +102,11 @@ static class Launcher
         });
         try { if (process != null) process.WaitForExit(15000); }
         finally { if (process != null) process.Dispose(); }
+    }
+
+    // Backslashes before a closing quote would escape it, so they are doubled there.
+    static string QuotedArgument(string value)
+    {
+        return "\"" + Regex.Replace(value, @"(\\+)$", "$1$1") + "\"";
     }
 }

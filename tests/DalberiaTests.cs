@@ -138,6 +138,19 @@ public class DalberiaTests
             "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File " + Path.Combine(root, "Stop-DalberiaServices.ps1") +
                 " -InstallRoot " + root + " -DataRoot " + Path.Combine(root, "app"),
             File.ReadAllText(log).Trim());
+
+        // On Windows the install root ends with "\", as AppDomain's BaseDirectory gives it.
+        File.Delete(log);
+        root += "\\";
+        Directory.CreateDirectory(root);
+        File.WriteAllText(Path.Combine(root, "Stop-DalberiaServices.ps1"), "");
+        Environment.SetEnvironmentVariable("DALBERIA_DATA_ROOT", root + "data\\");
+        try { Launcher.StopLocalServices(root); }
+        finally { Environment.SetEnvironmentVariable("DALBERIA_DATA_ROOT", null); }
+        Assert.Equal(
+            "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File " + Path.Combine(root, "Stop-DalberiaServices.ps1") +
+                " -InstallRoot " + root + " -DataRoot " + root + "data\\",
+            File.ReadAllText(log).Trim());
     }
 
     private static string NewRoot()
