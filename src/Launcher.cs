@@ -29,8 +29,7 @@ static class Launcher
             {
                 var startup = Stopwatch.StartNew();
                 DalberiaTrust.Verify(root);
-                string dataRoot = DataRoot(root);
-                DalberiaStartupDiagnostics.Write(dataRoot, "Integridad completa verificada", startup.ElapsedMilliseconds);
+                DalberiaStartupDiagnostics.Write(DataRoot(root), "Integridad completa verificada", startup.ElapsedMilliseconds);
             }
             catch (Exception ex)
             {
